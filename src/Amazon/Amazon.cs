@@ -422,7 +422,7 @@ namespace HookVirtualizationAmazon.Amazon
                         System.Threading.Thread.Sleep(3000);
                         // When DeleteOnTermination is set, AWS removes the root volume itself. An
                         // explicit delete is only needed when that flag is off.
-                        if (!deleteOnTermination)
+                        if (!(deleteOnTermination ?? false))
                         {
                             objHcAwsEC2.DeleteVolume(region, ebsVolumeId);
                         }
@@ -998,8 +998,8 @@ namespace HookVirtualizationAmazon.Amazon
                             if (ifLocalException)
                             {
                                 //create the volume using the snapshot id and root volume insatnce attributes
-                                var newRootVolId = objHcAwsEC2.CreateVolume(region, vmiaasSnapShotId, rootVolZone, rootVolInst.Size,
-                                    rootVolInst.VolumeType.Value, rootVolInst.Iops);
+                                var newRootVolId = objHcAwsEC2.CreateVolume(region, vmiaasSnapShotId, rootVolZone, rootVolInst.Size ?? 0,
+                                    rootVolInst.VolumeType.Value, rootVolInst.Iops ?? 0);
                                 //Volume cannot be created
                                 if (newRootVolId == null)
                                 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
-using BRARENEX.Common.Hooks.Interfaces;
+using HC.Common.Hooks.Interfaces;
 using HookVirtualizationAmazon.Objects;
 using Newtonsoft.Json.Linq;
 
