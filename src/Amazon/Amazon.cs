@@ -768,7 +768,7 @@ namespace HookVirtualizationAmazon.Amazon
                                     //create the volume with the snapshot id
                                     var newVolId = objHcAwsEC2.CreateVolume(region, snapshot, availabilityZone,
                                         newVolumeSize,
-                                        ebsVolumeInst.VolumeType.Value, ebsVolumeInst.Iops);
+                                        ebsVolumeInst.VolumeType.Value, ebsVolumeInst.Iops ?? 0);
                                     //Volume cannot be created
                                     if (newVolId == null)
                                     {

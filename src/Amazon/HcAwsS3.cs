@@ -27,6 +27,8 @@ namespace HookVirtualizationAmazon.Amazon
         {
             this.secretAccessKey = secretAccessKey;
             this.accessKeyId = accessKeyId;
+            // SDK v4 leaves request and response collections null unless told otherwise.
+            AWSConfigs.InitializeCollections = true;
         }
 
         #region User
