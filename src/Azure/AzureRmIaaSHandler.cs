@@ -64,7 +64,7 @@ namespace HookVirtualizationAmazon.Azure
                 Boolean isError;
                 String error;
                 List<String> commands = new List<string>();
-                String psCommand = "Get-Command -Module '" + escapeQuoted(moduleName) + "' | Sort Name | Select Name";
+                String psCommand = "Get-Command -Module '" + escapeQuoted(moduleName) + "' | Sort-Object Name | Select Name";
                 Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
                 // Throughout this class the flag from runPowerShellCommand is read as success:
                 // when it is false, the error text is thrown. A true return from the Boolean
@@ -570,7 +570,7 @@ namespace HookVirtualizationAmazon.Azure
             List<String> vnNames = new List<string>();
             try
             {
-                String psCommand = "Get-AzureRmVirtualNetwork -ResourceGroupName '" + escapeQuoted(groupName) + "' | Sort Name | Select Name";
+                String psCommand = "Get-AzureRmVirtualNetwork -ResourceGroupName '" + escapeQuoted(groupName) + "' | Sort-Object Name | Select Name";
                 Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
                 if (!isError)
                 {
