@@ -90,10 +90,11 @@ function New-AzureRmVM {
     }
 }
 
-# Runs $Action on the VM's record in the state and saves it; an error when there is no such VM.
-function Update-StubVm($ResourceGroupName, $Name, [scriptblock]$VmAction) {
+# Runs $VmAction on the VM's record in the state (with -Save, then saves the state); an error when
+# there is no such VM.
+function Use-StubVm($ResourceGroupName, $Name, [scriptblock]$VmAction, [switch]$Save) {
     $sub = Get-StubSubscription; if (-not $sub) { return }
-    Invoke-StubState -Save {
+    Invoke-StubState -Save:$Save {
         param($s)
         $record = Find-StubItem $s.virtualMachines $sub $ResourceGroupName $Name
         if (-not $record) { Write-Error "The Resource 'Microsoft.Compute/virtualMachines/$Name' under resource group '$ResourceGroupName' was not found."; return }
@@ -104,7 +105,7 @@ function Update-StubVm($ResourceGroupName, $Name, [scriptblock]$VmAction) {
 function Get-AzureRmVM {
     [CmdletBinding()]
     param([Parameter(Mandatory)][string]$ResourceGroupName, [Parameter(Mandatory)][string]$Name, [switch]$Status)
-    Update-StubVm $ResourceGroupName $Name {
+    Use-StubVm $ResourceGroupName $Name {
         param($s, $record)
         if (-not $Status) { return ConvertTo-StubVm $record }
         [pscustomobject]@{ Name = $record.name; ResourceGroupName = $record.resourceGroup; Statuses = @(
@@ -122,7 +123,7 @@ function Update-AzureRmVM {
     if ($null -ne $size -and "$size" -ne '' -and -not [int]::TryParse("$size", [ref]$diskSize)) {
         Write-Error "Cannot convert value '$size' to type 'System.Int32' for DiskSizeGB."; return
     }
-    Update-StubVm $ResourceGroupName $VM.Name {
+    Use-StubVm -Save $ResourceGroupName $VM.Name {
         param($s, $record)
         $record.vmSize = $VM.HardwareProfile.VmSize
         if ($diskSize) { $record.osDisk.diskSizeGB = $diskSize }
@@ -133,20 +134,20 @@ function Update-AzureRmVM {
 function Start-AzureRmVM {
     [CmdletBinding()]
     param([Parameter(Mandatory)][string]$ResourceGroupName, [Parameter(Mandatory)][string]$Name)
-    Update-StubVm $ResourceGroupName $Name { param($s, $record) Set-StubPower $s $record $true; [pscustomobject]@{ Status = 'Succeeded' } }
+    Use-StubVm -Save $ResourceGroupName $Name { param($s, $record) Set-StubPower $s $record $true; [pscustomobject]@{ Status = 'Succeeded' } }
 }
 
 # Deallocates the VM; a Dynamic public IP loses its address.
 function Stop-AzureRmVM {
     [CmdletBinding()]
     param([Parameter(Mandatory)][string]$ResourceGroupName, [Parameter(Mandatory)][string]$Name, [switch]$Force)
-    Update-StubVm $ResourceGroupName $Name { param($s, $record) Set-StubPower $s $record $false; [pscustomobject]@{ Status = 'Succeeded' } }
+    Use-StubVm -Save $ResourceGroupName $Name { param($s, $record) Set-StubPower $s $record $false; [pscustomobject]@{ Status = 'Succeeded' } }
 }
 
 function Restart-AzureRmVM {
     [CmdletBinding()]
     param([Parameter(Mandatory)][string]$ResourceGroupName, [Parameter(Mandatory)][string]$Name)
-    Update-StubVm $ResourceGroupName $Name { param($s, $record) Set-StubPower $s $record $true; [pscustomobject]@{ Status = 'Succeeded' } }
+    Use-StubVm -Save $ResourceGroupName $Name { param($s, $record) Set-StubPower $s $record $true; [pscustomobject]@{ Status = 'Succeeded' } }
 }
 
 function Get-AzureRmVMImagePublisher {
