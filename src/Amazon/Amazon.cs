@@ -34,6 +34,7 @@ namespace HookVirtualizationAmazon.Amazon
             var subnets = "";
             var stepName = "";
             List<IaasKeyValuePair> data = null;
+            errorCode = "91000171";
             if (!String.IsNullOrEmpty(jsonInput))
             {
                 var obect = JsonConvert.DeserializeObject<IaasConfigs>(jsonInput);
@@ -56,9 +57,7 @@ namespace HookVirtualizationAmazon.Amazon
             {
                 IsLast = false
             };
-            // This assignment replaces any error code set above, so an empty input still reaches
-            // the switch with an empty step name.
-            errorCode = "91000171";
+            // An empty input still reaches the switch with an empty step name.
             // The step name drives a three-stage form. An empty step means the first load.
             // "ValidateCredentials" comes from the button's onclick, and "LoadRegionsDetail" comes
             // from the region list's onchange. Any other step name returns the config with no

@@ -77,6 +77,7 @@ namespace HookVirtualizationAmazon.Azure
 
             string stepName = "";
             List<IaasKeyValuePair> rows = null;
+            errorCode = "91000171";
             if (!String.IsNullOrEmpty(jsonInput))
             {
                 IaasConfigs paramIn = JsonConvert.DeserializeObject<IaasConfigs>(jsonInput);
@@ -103,9 +104,6 @@ namespace HookVirtualizationAmazon.Azure
             }
 
             IaasConfigMetaData configMetaData = new IaasConfigMetaData { IsLast = false };
-            // This overwrites the "91000010" set above for empty input. When ValidateCred does not
-            // run, the caller always receives "91000171".
-            errorCode = "91000171";
             switch (stepName)
             {
                 case "":
@@ -540,7 +538,7 @@ namespace HookVirtualizationAmazon.Azure
         /// </summary>
         /// <param name="jsonInput">
         /// StepName:string
-        /// Data: azurepublisher, azureoffer, azureskus, azureostype
+        /// Data: azurepublisher, azureoffer, azureskus, azureversion, azureostype
         /// </param>
         /// <param name="jsonServerConfigurations">
         /// Data: azureusername, azureuserpassword, azuresubscriptionId, azurelocation
@@ -550,6 +548,7 @@ namespace HookVirtualizationAmazon.Azure
             string username = "", userpassword = "", azuresubscriptionId = "", azurenetworkresourcegroup = "", azurevirtualnetworkname = "", azurepublisher = "", azureoffer = "", azureskus = "", azureversion = "", azureostype = "", azuresubnetname = "", azurelocation = "";
             string stepName = "";
             List<IaasKeyValuePair> rows = null;
+            errorCode = "91000171";
             // Both inputs are required. If either is empty, stepName stays "" and the first page
             // is built with empty credentials and location.
             if (!String.IsNullOrEmpty(jsonInput) && !String.IsNullOrEmpty(jsonServerConfigurations))
@@ -567,6 +566,7 @@ namespace HookVirtualizationAmazon.Azure
                     azurepublisher = GetDataValue(rows, _azurepublisherFieldName);
                     azureoffer = GetDataValue(rows, _azureofferFieldName);
                     azureskus = GetDataValue(rows, _azureskusFieldName);
+                    azureversion = GetDataValue(rows, _azureversionFieldName);
                     azureostype = GetDataValue(rows, _azureostypeFieldName);
                 }
                 if (objServerInputJson != null)
@@ -952,9 +952,6 @@ namespace HookVirtualizationAmazon.Azure
                         break;
                     }
             }
-            // Every path returns "91000171", including empty input, because this assignment
-            // replaces the "91000010" set earlier.
-            errorCode = "91000171";
             return JsonConvert.SerializeObject(configMetaData);
         }
 
@@ -1153,34 +1150,37 @@ namespace HookVirtualizationAmazon.Azure
                                             }
                                             else
                                             {
-                                                // When the expansion fails, the new VM is removed
-                                                // and errorCode is set. The code still goes on to
-                                                // addTags and the IP polling loop below, and
-                                                // returnValue ends as true.
+                                                // When the expansion fails, the new VM is removed,
+                                                // errorCode is set and returnValue is false, so
+                                                // the tags and the IP polling loop below are skipped.
                                                 handler.removeVM(objVMDto.MachineName);
                                                 errorCode = "00000000";
+                                                returnValue = false;
                                             }
                                         }
 
-                                        // Adding tags to the VM.
-                                        handler.addTags(objVMDto.MachineName, azureipaddress, objVMDto.OwnerName);
-
-                                        //Getting ip till we get it for the vm.
-                                        do
+                                        if (returnValue)
                                         {
-                                            // This loop exits only when getVMIPAddress returns a
-                                            // non-empty address, and it waits 3 seconds before
-                                            // each query. No retry count or timeout is applied, so
-                                            // the call blocks for as long as the address stays
-                                            // empty.
-                                            System.Threading.Thread.Sleep(3000);
-                                            vmIpAddress = handler.getVMIPAddress(objVMDto.MachineName, azurelocation);
+                                            // Adding tags to the VM.
+                                            handler.addTags(objVMDto.MachineName, azureipaddress, objVMDto.OwnerName);
 
-                                        } while (String.IsNullOrEmpty(vmIpAddress));
+                                            //Getting ip till we get it for the vm.
+                                            do
+                                            {
+                                                // This loop exits only when getVMIPAddress returns a
+                                                // non-empty address, and it waits 3 seconds before
+                                                // each query. No retry count or timeout is applied, so
+                                                // the call blocks for as long as the address stays
+                                                // empty.
+                                                System.Threading.Thread.Sleep(3000);
+                                                vmIpAddress = handler.getVMIPAddress(objVMDto.MachineName, azurelocation);
 
-                                        // Once createVM succeeds, returnValue is true regardless
-                                        // of what happened in the disk expansion branch above.
-                                        returnValue = true;
+                                            } while (String.IsNullOrEmpty(vmIpAddress));
+
+                                            // Once createVM succeeds and the disk expansion, if
+                                            // any, succeeds, returnValue is true.
+                                            returnValue = true;
+                                        }
                                     }
                                     else
                                     {
@@ -1623,7 +1623,6 @@ namespace HookVirtualizationAmazon.Azure
             bool returnValue = false;
             string status = "";
 
-            // This handler is never disposed, unlike the one in every other action in this class.
             AzureRmIaaSHandler handler = new AzureRmIaaSHandler();
 
             try
@@ -1659,6 +1658,7 @@ namespace HookVirtualizationAmazon.Azure
                 returnValue = false;
                 errorMessage = ex.Message;
             }
+            handler.dispose();
 
             var result = new
             {

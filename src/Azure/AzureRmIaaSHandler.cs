@@ -931,8 +931,10 @@ namespace HookVirtualizationAmazon.Azure
             string vnetName, string subnetName, String vmSize, String publisher, String offer, String skus,
             String version, String osType, String adminAccount, String adminAccountPassword)
         {
+            Boolean groupExisted = true;
             try
             {
+                groupExisted = !isResourceGroupAvailable(vmName);
                 Boolean isError;
                 String error;
 
@@ -1009,9 +1011,9 @@ namespace HookVirtualizationAmazon.Azure
                 try
                 {
                     // Removes the VM's whole resource group so that a partial creation leaves
-                    // nothing behind. Errors from this cleanup are swallowed so that the original
-                    // exception is the one thrown.
-                    removeVM(vmName);
+                    // nothing behind, unless the group existed before this call. Errors from this
+                    // cleanup are swallowed so that the original exception is the one thrown.
+                    if (!groupExisted) removeVM(vmName);
                 }
                 catch (Exception)
                 {
@@ -1099,12 +1101,13 @@ namespace HookVirtualizationAmazon.Azure
             psCommand = psCommand + "$resourceGroupName= '" + groupName + "'\n";
             psCommand = psCommand + "$vmName= '" + vmName + "'\n";
             psCommand = psCommand + "$vmSize= '" + vmSize + "'\n";
-            psCommand = psCommand + "$loation= '" + location + "'\n";
+            psCommand = psCommand + "$location= '" + location + "'\n";
             psCommand = psCommand + "$diskBlob = '" + vmName + ".vhd'\n";
             psCommand = psCommand + "$snapshotDiskBlob = '" + vmName + "-" + snapshotName + ".vhd'\n";
             psCommand = psCommand + "$nicName='" + vmName + "-public-nic'\n";
             psCommand = psCommand + "$publicIpName='" + vmName + "-public-nic-ip1'\n";
             psCommand = psCommand + "$diskName='" + vmName + "'\n";
+            psCommand = psCommand + "$storageAcc=Get-AzureRmStorageAccount -ResourceGroupName $resourceGroupName -Name '" + storageAccount + "'\n";
             psCommand += "$vhdUri=$storageAcc.PrimaryEndpoints.Blob.ToString() + \"vhds/\" + $diskName  + \".vhd\"\n";
             string osTypestr = "-Windows";
             if (!osType.ToUpper().Equals("WINDOWS"))
@@ -1134,9 +1137,9 @@ namespace HookVirtualizationAmazon.Azure
             psCommand += "$status\n";
             psCommand += "}\n";
             psCommand += "$vnet = Get-AzureRmVirtualNetwork -Name $vnetName -ResourceGroupName $resourceGroupName\n";
-            psCommand = psCommand + "$subnet = Get-AzureRmVirtualNetworkSubnetConfig -VirtualNetwork $vnetName -Name '" + subnetName + "'\n";
+            psCommand = psCommand + "$subnet = Get-AzureRmVirtualNetworkSubnetConfig -VirtualNetwork $vnet -Name '" + subnetName + "'\n";
             psCommand += "$pip = New-AzureRmPublicIpAddress -Name $publicIpName -ResourceGroupName $resourceGroupName -Location $location -AllocationMethod Static -Verbose\n";
-            psCommand += "$nic = New-AzureRmNetworkInterface -Name $nicName -ResourceGroupName $resourceGroupName -Location $location -SubnetId $vnet.Subnets[$subnetIndex].Id -PublicIpAddressId $pip.Id -Verbose\n";
+            psCommand += "$nic = New-AzureRmNetworkInterface -Name $nicName -ResourceGroupName $resourceGroupName -Location $location -SubnetId $subnet.Id -PublicIpAddressId $pip.Id -Verbose\n";
             psCommand += "$vm = New-AzureRmVMConfig -VMName $vmName -VMSize $vmSize\n";
             psCommand += "$vm = Add-AzureRmVMNetworkInterface -VM $vm -Id $nic.Id\n";
             // -CreateOption attach reuses the restored VHD as it is instead of building a new disk

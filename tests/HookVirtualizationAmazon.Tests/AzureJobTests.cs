@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Management.Automation;
+using System.Management.Automation.Runspaces;
+using System.Threading;
 using HC.Common.Hooks.Interfaces;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -154,11 +158,21 @@ namespace HookVirtualizationAmazon.Tests
             Assert.Equal("running", (string)AzureCloud.Resource("virtualMachines", cloud.MachineName)["power"]);
         }
 
+        private static List<Runspace> Runspaces()
+        {
+            using var ps = PowerShell.Create();
+            return ps.AddCommand("Get-Runspace").Invoke<Runspace>().Where(r => r != ps.Runspace).ToList();
+        }
+
         [Fact]
         public void GetVMStatusReportsRunningOrDeallocated()
         {
             Succeeded(cloud.Machine(cloud.Azure.StartVirtualMachine, Vm));
+            var before = Runspaces().Select(r => r.InstanceId).ToHashSet();
             Assert.Equal("VM running", (string)cloud.Machine(cloud.Azure.GetVMStatus, Vm)["status"]);
+            // Other test classes' handlers close within seconds; the status query's must close too.
+            var opened = Runspaces().Where(r => !before.Contains(r.InstanceId)).ToList();
+            Assert.True(SpinWait.SpinUntil(() => opened.All(r => r.RunspaceStateInfo.State == RunspaceState.Closed), TimeSpan.FromSeconds(30)));
             Succeeded(cloud.Machine(cloud.Azure.StopVirtualMachine, Vm));
             Assert.Equal("VM deallocated", (string)cloud.Machine(cloud.Azure.GetVMStatus, Vm)["status"]);
         }
