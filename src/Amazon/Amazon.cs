@@ -498,7 +498,7 @@ namespace HookVirtualizationAmazon.Amazon
                         if (ifLocalException)
                         {
                             //hard disk volume size should be greater than the amiinformation of block device mapping volume size
-                            if (amiInformation.BlockDeviceMappings[0].Ebs.VolumeSize > hmachine.HardDiskSize)
+                            if (amiInformation.BlockDeviceMappings.Find(m => m.DeviceName == amiInformation.RootDeviceName).Ebs.VolumeSize > hmachine.HardDiskSize)
                             {
                                 ifLocalException = false;
                             }
@@ -515,18 +515,22 @@ namespace HookVirtualizationAmazon.Amazon
                                 if (ifLocalException)
                                 {
                                     iaasServerReferenceId = iaasserver.InstanceId;
-                                    // This polls every 3 seconds until the instance is Running,
+                                    // This polls every 3 seconds while the instance is Pending,
                                     // with no timeout. An address can only be associated with a
-                                    // running instance.
+                                    // running instance, so one that stopped or terminated instead
+                                    // gets none and is torn down below.
                                     Instance iaasInstance;
                                     //wait until the instance is launched
                                     do
                                     {
                                         System.Threading.Thread.Sleep(3000);
                                         iaasInstance = objHcAwsEC2.GetInstanceAttributes(region, iaasServerReferenceId);
-                                    } while (!iaasInstance.State.Name.Equals(InstanceStateName.Running));
+                                    } while (iaasInstance.State.Name.Equals(InstanceStateName.Pending));
                                     System.Threading.Thread.Sleep(3000);
-                                    allocatedIpaddress = objHcAwsEC2.AllocateElasticAddress(region);
+                                    if (iaasInstance.State.Name.Equals(InstanceStateName.Running))
+                                    {
+                                        allocatedIpaddress = objHcAwsEC2.AllocateElasticAddress(region);
+                                    }
                                     //Check for the allocatedIpaddress
                                     if (string.IsNullOrEmpty(allocatedIpaddress))
                                     {
@@ -536,7 +540,16 @@ namespace HookVirtualizationAmazon.Amazon
                                     {
                                         var associateId = "";
                                         //associate the ip address with the instance
-                                        associateId = objHcAwsEC2.AssociateElasticAddress(region, iaasServerReferenceId, allocatedIpaddress);
+                                        // A refused association throws; it takes the failure path below so that
+                                        // the address is released and the instance torn down.
+                                        try
+                                        {
+                                            associateId = objHcAwsEC2.AssociateElasticAddress(region, iaasServerReferenceId, allocatedIpaddress);
+                                        }
+                                        catch (Exception e)
+                                        {
+                                            ifLocalExceptionMessage = e.Message;
+                                        }
                                         //elastic failed then destroy instance by calling the destroy action
                                         if (string.IsNullOrEmpty(associateId))
                                         {
@@ -550,7 +563,9 @@ namespace HookVirtualizationAmazon.Amazon
                                                                   });
                                             // The nested call's JSON result is discarded. Cleanup
                                             // success is not reflected in this method's return
-                                            // value.
+                                            // value. The elastic address is not the instance's,
+                                            // so it is released here.
+                                            objHcAwsEC2.ReleaseElasticAddress(region, allocatedIpaddress);
                                             DeleteVirtualMachine(jsonInput, descrobj);
                                         }
                                         else
@@ -759,6 +774,7 @@ namespace HookVirtualizationAmazon.Amazon
                                 var ebsVolumeInst = objHcAwsEC2.GetVolumeAttributes(region, rootVolId);
                                 if (ebsVolumeInst == null)
                                 {
+                                    objHcAwsEC2.DeleteSnapshot(region, snapshot);
                                     objHcAwsEC2.AttachVolume(region, vmiaasinstanceRefid, rootDeviceName, rootVolId);
                                     ifLocalException = false;
                                 }

@@ -110,12 +110,12 @@ namespace HookVirtualizationAmazon.Amazon
                                           {
                                               interfaceSpecification
                                           };
-            // AmiInfo can return null, and an image without block device mappings would fail at
-            // index 0 here.
+            // AmiInfo can return null, and an image without a root device mapping would fail
+            // here.
             var currentimage = AmiInfo(selectedRegion, amiID);
-            // Only the image's first mapping is kept and renamed to the root device, so any other
-            // mappings on the image are not requested.
-            var currentBlcokDevice = currentimage.BlockDeviceMappings[0];
+            // Only the image's root device mapping is kept, so any other mappings on the image are
+            // not requested.
+            var currentBlcokDevice = currentimage.BlockDeviceMappings.Find(m => m.DeviceName == currentimage.RootDeviceName);
             currentBlcokDevice.DeviceName = currentimage.RootDeviceName;
             // The size must be at least the image's snapshot size or the launch is rejected.
             currentBlcokDevice.Ebs.VolumeSize = sizeInGB;
@@ -260,6 +260,7 @@ namespace HookVirtualizationAmazon.Amazon
             }
             catch (Exception)
             {
+                return false;
             }
             return true;
         }
@@ -389,6 +390,7 @@ namespace HookVirtualizationAmazon.Amazon
                 System.Threading.Thread.Sleep(2000);
                 amazonEC2Client = GetAmazonClient(selectedRegion.Endpoint);
                 describeSnapshotsResponse = amazonEC2Client.DescribeSnapshots(describeSnapshotsRequest);
+                amazonEC2Client.Dispose();
                 /*Code runs for 20min and there is no output, that is why
       Have added print command over here*/
                 Console.WriteLine("Snapshot state=" +
@@ -527,9 +529,10 @@ namespace HookVirtualizationAmazon.Amazon
                 //Calling the DescribeVolumes API to get the volume state
                 amazonEC2Client = GetAmazonClient(selectedRegion.Endpoint);
                 describeVolumesResponse = amazonEC2Client.DescribeVolumes(describeVolumesRequest);
-                // Reads index 0 before the count check, so an empty result throws here instead of
-                // retrying.
-                Console.WriteLine("volume state=" + describeVolumesResponse.Volumes[0].State);
+                Console.WriteLine("volume state=" +
+                                  (describeVolumesResponse.Volumes.Count > 0
+                                       ? (string) describeVolumesResponse.Volumes[0].State
+                                       : null));
                 if (describeVolumesResponse.Volumes.Count > 0)
                 {
                     //If volume is in error state, returning false

@@ -56,7 +56,7 @@ namespace HookVirtualizationAmazon.Amazon
         public bool IsIaaSBucketFileExist(string bucketName, string fileName,
                                           ref string modificationTime, ref string filesize)
         {
-            AmazonS3Client amazonS3Client = GetAmazonS3Client();
+            using AmazonS3Client amazonS3Client = GetAmazonS3Client();
             var listObjectsRequest = new ListObjectsRequest
                                      {
                                          BucketName = bucketName,
@@ -82,7 +82,7 @@ namespace HookVirtualizationAmazon.Amazon
         public bool FetchIaaSBucketFile(string bucketName, string fileName, string filePath)
         {
             bool success = false;
-            AmazonS3Client amazonS3Client = GetAmazonS3Client();
+            using AmazonS3Client amazonS3Client = GetAmazonS3Client();
             var getObjectRequest = new GetObjectRequest
                                    {
                                        BucketName = bucketName,

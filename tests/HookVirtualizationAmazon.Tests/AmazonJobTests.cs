@@ -57,6 +57,20 @@ namespace HookVirtualizationAmazon.Tests
             Assert.Contains(root.Tags, t => t.Key == "Owner" && t.Value == "alice");
             var address = (await cloud.Ec2.DescribeAddressesAsync(new DescribeAddressesRequest { PublicIps = new() { (string)added["ip_address"] } })).Addresses.Single();
             Assert.Equal(instance.InstanceId, address.InstanceId);
+
+            // An instance that ends terminated instead of running fails the job and gets no address.
+            async Task<string[]> InstanceIds() => (await cloud.Ec2.DescribeInstancesAsync(new DescribeInstancesRequest())).Reservations.SelectMany(r => r.Instances).Select(i => i.InstanceId).ToArray();
+            var known = await InstanceIds();
+            var launch = Task.Run(() => cloud.Launch(AmazonCloud.LinuxAmi, 20));
+            string failed = null;
+            while (failed == null && !launch.IsCompleted)
+            {
+                failed = (await InstanceIds()).Except(known).FirstOrDefault();
+            }
+            await cloud.Ec2.TerminateInstancesAsync(new TerminateInstancesRequest { InstanceIds = new() { failed } });
+            Assert.True(launch.Wait(TimeSpan.FromSeconds(60)), "AddVirtualMachine still waits for the terminated instance");
+            Assert.False((bool)launch.Result["IsSuccess"]);
+            Assert.Equal("", (string)launch.Result["ip_address"]);
         }
 
         [Fact]
