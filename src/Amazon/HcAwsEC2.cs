@@ -116,7 +116,6 @@ namespace HookVirtualizationAmazon.Amazon
             // Only the image's root device mapping is kept, so any other mappings on the image are
             // not requested.
             var currentBlcokDevice = currentimage.BlockDeviceMappings.Find(m => m.DeviceName == currentimage.RootDeviceName);
-            currentBlcokDevice.DeviceName = currentimage.RootDeviceName;
             // The size must be at least the image's snapshot size or the launch is rejected.
             currentBlcokDevice.Ebs.VolumeSize = sizeInGB;
             var blockDeviceMappings = new List<BlockDeviceMapping>()
