@@ -369,7 +369,7 @@ namespace HookVirtualizationAmazon.Amazon
         public string DeleteVirtualMachine(string jsonInput, string vmDeleteObject)
         {
             var errorCode = "";
-            var ifLocalException = false;
+            var isSuccess = false;
             var ifLocalExceptionMessage = "";
             try
             {
@@ -377,11 +377,10 @@ namespace HookVirtualizationAmazon.Amazon
                 {
                     //translating provided config string to object
                     string securityGroupId, accessKeyId, secretAccessKey, regionName, regionEndpoint, subnetId;
-                    // The flag named ifLocalException actually holds success. True means the
-                    // configuration parsed, and that value is returned as IsSuccess.
-                    ifLocalException = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
+                    // True means the configuration parsed, and that value is returned as IsSuccess.
+                    isSuccess = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
 
-                    if (ifLocalException)
+                    if (isSuccess)
                     {
                         //translating provided vmDeleteObject string to object
                         dynamic vmDeleteObj = Newtonsoft.Json.Linq.JObject.Parse(vmDeleteObject);
@@ -439,13 +438,13 @@ namespace HookVirtualizationAmazon.Amazon
             }
             catch (Exception e)
             {
-                ifLocalException = false;
+                isSuccess = false;
                 ifLocalExceptionMessage = e.Message;
             }
 
             var obReturn = new
             {
-                IsSuccess = ifLocalException,
+                IsSuccess = isSuccess,
                 ErrorCode = errorCode,
                 ExceptionMessage = ifLocalExceptionMessage
             };
@@ -467,7 +466,7 @@ namespace HookVirtualizationAmazon.Amazon
         {
 
             string errorCode = "";
-            var ifLocalException = false;
+            var isSuccess = false;
             var ifLocalExceptionMessage = "";
             var allocatedIpaddress = "";
             var iaasServerReferenceId = "";
@@ -479,8 +478,8 @@ namespace HookVirtualizationAmazon.Amazon
                 {
                     //translating provided config string to object
                     string securityGroupId, accessKeyId, secretAccessKey, regionName, regionEndpoint, subnetId;
-                    ifLocalException = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
-                    if (ifLocalException)
+                    isSuccess = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
+                    if (isSuccess)
                     {
                         var region = new Region { RegionName = regionName, Endpoint = regionEndpoint };
 
@@ -493,16 +492,16 @@ namespace HookVirtualizationAmazon.Amazon
                         //AMI not found
                         if (amiInformation == null)
                         {
-                            ifLocalException = false;
+                            isSuccess = false;
                         }
-                        if (ifLocalException)
+                        if (isSuccess)
                         {
                             //hard disk volume size should be greater than the amiinformation of block device mapping volume size
                             if (amiInformation.BlockDeviceMappings.Find(m => m.DeviceName == amiInformation.RootDeviceName).Ebs.VolumeSize > hmachine.HardDiskSize)
                             {
-                                ifLocalException = false;
+                                isSuccess = false;
                             }
-                            if (ifLocalException)
+                            if (isSuccess)
                             {
                                 //laucnch the instance
                                 var iaasserver = objHcAwsEC2.LaunchInstance(region, hmachine.VmIaasReferenceId, hmachine.VmIaasInstanceTypeRefId, securityGroupId, subnetId, hmachine.KeyPairName,
@@ -510,9 +509,9 @@ namespace HookVirtualizationAmazon.Amazon
                                 //instace not laucnhed
                                 if (iaasserver == null)
                                 {
-                                    ifLocalException = false;
+                                    isSuccess = false;
                                 }
-                                if (ifLocalException)
+                                if (isSuccess)
                                 {
                                     iaasServerReferenceId = iaasserver.InstanceId;
                                     // This polls every 3 seconds while the instance is Pending,
@@ -534,9 +533,9 @@ namespace HookVirtualizationAmazon.Amazon
                                     //Check for the allocatedIpaddress
                                     if (string.IsNullOrEmpty(allocatedIpaddress))
                                     {
-                                        ifLocalException = false;
+                                        isSuccess = false;
                                     }
-                                    if (ifLocalException)
+                                    if (isSuccess)
                                     {
                                         var associateId = "";
                                         //associate the ip address with the instance
@@ -553,7 +552,7 @@ namespace HookVirtualizationAmazon.Amazon
                                         //elastic failed then destroy instance by calling the destroy action
                                         if (string.IsNullOrEmpty(associateId))
                                         {
-                                            ifLocalException = false;
+                                            isSuccess = false;
                                             errorCode = "91000140";
                                             var subVm = new { InstanceId = iaasServerReferenceId };
                                             var descrobj = Newtonsoft.Json.JsonConvert.SerializeObject(subVm, Newtonsoft.Json.Formatting.None,
@@ -629,7 +628,7 @@ namespace HookVirtualizationAmazon.Amazon
             }
             catch (Exception e)
             {
-                ifLocalException = false;
+                isSuccess = false;
                 ifLocalExceptionMessage = e.Message;
             }
 
@@ -637,7 +636,7 @@ namespace HookVirtualizationAmazon.Amazon
             // the instance or address was created before the failure.
             var obReturn = new
             {
-                IsSuccess = ifLocalException,
+                IsSuccess = isSuccess,
                 ErrorCode = errorCode,
                 ExceptionMessage = ifLocalExceptionMessage,
                 aws_server_id = iaasServerReferenceId,
@@ -658,7 +657,7 @@ namespace HookVirtualizationAmazon.Amazon
         public string EditVirtualMachine(string jsonInput, string vmEditObject)
         {
             var errorCode = "";
-            var ifLocalException = false;
+            var isSuccess = false;
             var ifLocalExceptionMessage = "";
             try
             {
@@ -666,8 +665,8 @@ namespace HookVirtualizationAmazon.Amazon
                 {
                     //translating provided config string to object
                     string securityGroupId, accessKeyId, secretAccessKey, regionName, regionEndpoint, subnetId;
-                    ifLocalException = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
-                    if (ifLocalException)
+                    isSuccess = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
+                    if (isSuccess)
                     {
                         //translating provided vmEditObject string to object
                         dynamic vmEditObj = Newtonsoft.Json.Linq.JObject.Parse(vmEditObject);
@@ -680,7 +679,7 @@ namespace HookVirtualizationAmazon.Amazon
                             Endpoint = regionEndpoint
                         };
                         //change the instance type
-                        ifLocalException = objHcAwsEC2.ChangeInstanceType(region, vmiaasinstanceRefid, instanceType);
+                        isSuccess = objHcAwsEC2.ChangeInstanceType(region, vmiaasinstanceRefid, instanceType);
                     }
                     else
                     {
@@ -695,13 +694,13 @@ namespace HookVirtualizationAmazon.Amazon
             }
             catch (Exception e)
             {
-                ifLocalException = false;
+                isSuccess = false;
                 ifLocalExceptionMessage = e.Message;
             }
 
             var obReturn = new
             {
-                IsSuccess = ifLocalException,
+                IsSuccess = isSuccess,
                 ErrorCode = errorCode,
                 ExceptionMessage = ifLocalExceptionMessage
             };
@@ -722,7 +721,7 @@ namespace HookVirtualizationAmazon.Amazon
         public string ExpandHardDisk(string jsonInput, string vmExpandObject)
         {
             var errorCode = "";
-            var ifLocalException = false;
+            var isSuccess = false;
             var ifLocalExceptionMessage = "";
             try
             {
@@ -730,8 +729,8 @@ namespace HookVirtualizationAmazon.Amazon
                 {
                     //translating provided config string to object
                     string securityGroupId, accessKeyId, secretAccessKey, regionName, regionEndpoint, subnetId;
-                    ifLocalException = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
-                    if (ifLocalException)
+                    isSuccess = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
+                    if (isSuccess)
                     {
                         //translating provided vmExpandObject string to object
                         dynamic vmExpandObj = Newtonsoft.Json.Linq.JObject.Parse(vmExpandObject);
@@ -755,8 +754,8 @@ namespace HookVirtualizationAmazon.Amazon
                         // zone, so the new volume is created in the instance's zone.
                         var availabilityZone = instanceAttrbs.Placement.AvailabilityZone;
                         //detached the volume
-                        ifLocalException = objHcAwsEC2.DetachVolume(region, rootVolId);
-                        if (ifLocalException)
+                        isSuccess = objHcAwsEC2.DetachVolume(region, rootVolId);
+                        if (isSuccess)
                         {
                             //create the snapshot
                             var snapshot = objHcAwsEC2.TakeSnapshot(region, rootVolId, "snapshot to expand root device");
@@ -764,9 +763,9 @@ namespace HookVirtualizationAmazon.Amazon
                             if (snapshot == null)
                             {
                                 objHcAwsEC2.AttachVolume(region, vmiaasinstanceRefid, rootDeviceName, rootVolId);
-                                ifLocalException = false;
+                                isSuccess = false;
                             }
-                            if (ifLocalException)
+                            if (isSuccess)
                             {
                                 // The snapshot must be complete before a volume can be created
                                 // from it.
@@ -776,9 +775,9 @@ namespace HookVirtualizationAmazon.Amazon
                                 {
                                     objHcAwsEC2.DeleteSnapshot(region, snapshot);
                                     objHcAwsEC2.AttachVolume(region, vmiaasinstanceRefid, rootDeviceName, rootVolId);
-                                    ifLocalException = false;
+                                    isSuccess = false;
                                 }
-                                if (ifLocalException)
+                                if (isSuccess)
                                 {
                                     //create the volume with the snapshot id
                                     var newVolId = objHcAwsEC2.CreateVolume(region, snapshot, availabilityZone,
@@ -789,9 +788,9 @@ namespace HookVirtualizationAmazon.Amazon
                                     {
                                         objHcAwsEC2.DeleteSnapshot(region, snapshot);
                                         objHcAwsEC2.AttachVolume(region, vmiaasinstanceRefid, rootDeviceName, rootVolId);
-                                        ifLocalException = false;
+                                        isSuccess = false;
                                     }
-                                    if (ifLocalException)
+                                    if (isSuccess)
                                     {
                                         // The new volume must be available before it can be
                                         // attached.
@@ -804,9 +803,9 @@ namespace HookVirtualizationAmazon.Amazon
                                             objHcAwsEC2.DeleteSnapshot(region, snapshot);
                                             //attached the root volume
                                             objHcAwsEC2.AttachVolume(region, vmiaasinstanceRefid, rootDeviceName, rootVolId);
-                                            ifLocalException = false;
+                                            isSuccess = false;
                                         }
-                                        if (ifLocalException)
+                                        if (isSuccess)
                                         {
                                             //delete the old volume and the snapshot
                                             objHcAwsEC2.DeleteVolume(region, rootVolId);
@@ -858,13 +857,13 @@ namespace HookVirtualizationAmazon.Amazon
             }
             catch (Exception e)
             {
-                ifLocalException = false;
+                isSuccess = false;
                 ifLocalExceptionMessage = e.Message;
             }
 
             var obReturn = new
             {
-                IsSuccess = ifLocalException,
+                IsSuccess = isSuccess,
                 ErrorCode = errorCode,
                 ExceptionMessage = ifLocalExceptionMessage
             };
@@ -883,7 +882,7 @@ namespace HookVirtualizationAmazon.Amazon
         public string TakeSnapshot(string jsonInput, string vmSnapshotObject)
         {
             var errorCode = "";
-            var ifLocalException = false;
+            var isSuccess = false;
             var ifLocalExceptionMessage = "";
             var snapShotId = String.Empty;
             try
@@ -893,9 +892,9 @@ namespace HookVirtualizationAmazon.Amazon
 
                     //translating provided config string to object
                     string securityGroupId, accessKeyId, secretAccessKey, regionName, regionEndpoint, subnetId;
-                    ifLocalException = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
+                    isSuccess = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
 
-                    if (ifLocalException)
+                    if (isSuccess)
                     {
                         //translating provided vmSnapshotObject string to object
                         dynamic vmSnapshotObj = Newtonsoft.Json.Linq.JObject.Parse(vmSnapshotObject);
@@ -916,7 +915,7 @@ namespace HookVirtualizationAmazon.Amazon
                         // that case.
                         if (snapShotId == null)
                         {
-                            ifLocalException = false;
+                            isSuccess = false;
                         }
                         else
                         {
@@ -944,13 +943,13 @@ namespace HookVirtualizationAmazon.Amazon
             }
             catch (Exception e)
             {
-                ifLocalException = false;
+                isSuccess = false;
                 ifLocalExceptionMessage = e.Message;
             }
 
             var obReturn = new
             {
-                IsSuccess = ifLocalException,
+                IsSuccess = isSuccess,
                 ErrorCode = errorCode,
                 ExceptionMessage = ifLocalExceptionMessage,
                 snapShotId = snapShotId
@@ -971,7 +970,7 @@ namespace HookVirtualizationAmazon.Amazon
         public string ApplySnapshot(string jsonInput, string vmSnapshotObject)
         {
             var errorCode = "";
-            var ifLocalException = false;
+            var isSuccess = false;
             var ifLocalExceptionMessage = "";
             try
             {
@@ -979,8 +978,8 @@ namespace HookVirtualizationAmazon.Amazon
                 {
                     //translating provided config string to object
                     string securityGroupId, accessKeyId, secretAccessKey, regionName, regionEndpoint, subnetId;
-                    ifLocalException = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
-                    if (ifLocalException)
+                    isSuccess = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
+                    if (isSuccess)
                     {
                         //translating provided vmSnapshotObject string to object
                         dynamic vmSnapshotObj = Newtonsoft.Json.Linq.JObject.Parse(vmSnapshotObject);
@@ -1002,15 +1001,15 @@ namespace HookVirtualizationAmazon.Amazon
                         var rootVolInst = objHcAwsEC2.GetVolumeAttributes(region, rootVolId);
                         if (rootVolInst == null)
                         {
-                            ifLocalException = false;
+                            isSuccess = false;
                         }
-                        if (ifLocalException)
+                        if (isSuccess)
                         {
                             if (!objHcAwsEC2.DetachVolume(region, rootVolId))
                             {
-                                ifLocalException = false;
+                                isSuccess = false;
                             }
-                            if (ifLocalException)
+                            if (isSuccess)
                             {
                                 //create the volume using the snapshot id and root volume insatnce attributes
                                 var newRootVolId = objHcAwsEC2.CreateVolume(region, vmiaasSnapShotId, rootVolZone, rootVolInst.Size ?? 0,
@@ -1019,9 +1018,9 @@ namespace HookVirtualizationAmazon.Amazon
                                 if (newRootVolId == null)
                                 {
                                     objHcAwsEC2.AttachVolume(region, vmiaasinstanceRefId, oldRootDeviceName, rootVolId);
-                                    ifLocalException = false;
+                                    isSuccess = false;
                                 }
-                                if (ifLocalException)
+                                if (isSuccess)
                                 {
                                     //wait until the new root volume is created
                                     objHcAwsEC2.waitForVolumeCompletion(region, newRootVolId);
@@ -1034,9 +1033,9 @@ namespace HookVirtualizationAmazon.Amazon
                                         // is reattached so that the instance still has its root
                                         // disk.
                                         objHcAwsEC2.AttachVolume(region, vmiaasinstanceRefId, oldRootDeviceName, rootVolId);
-                                        ifLocalException = false;
+                                        isSuccess = false;
                                     }
-                                    if (ifLocalException)
+                                    if (isSuccess)
                                     {
                                         //if the attaching is a success then destroy older volume
                                         objHcAwsEC2.DeleteVolume(region, rootVolId);
@@ -1073,13 +1072,13 @@ namespace HookVirtualizationAmazon.Amazon
             }
             catch (Exception e)
             {
-                ifLocalException = false;
+                isSuccess = false;
                 ifLocalExceptionMessage = e.Message;
             }
 
             var obReturn = new
             {
-                IsSuccess = ifLocalException,
+                IsSuccess = isSuccess,
                 ExceptionMessage = ifLocalExceptionMessage,
                 ErrorCode = errorCode
 
@@ -1100,7 +1099,7 @@ namespace HookVirtualizationAmazon.Amazon
         public string DeleteSnapshot(string jsonInput, string vmSnapshotObject)
         {
             var errorCode = "";
-            var ifLocalException = false;
+            var isSuccess = false;
             var ifLocalExceptionMessage = "";
             try
             {
@@ -1109,9 +1108,9 @@ namespace HookVirtualizationAmazon.Amazon
 
                     //translating provided config string to object
                     string securityGroupId, accessKeyId, secretAccessKey, regionName, regionEndpoint, subnetId;
-                    ifLocalException = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
+                    isSuccess = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
 
-                    if (ifLocalException)
+                    if (isSuccess)
                     {
                         //translating provided vmSnapshotObject string to object
                         dynamic vmSnapshotObj = Newtonsoft.Json.Linq.JObject.Parse(vmSnapshotObject);
@@ -1122,8 +1121,8 @@ namespace HookVirtualizationAmazon.Amazon
                             RegionName = regionName,
                             Endpoint = regionEndpoint
                         };
-                        ifLocalException = objHcAwsEC2.DeleteSnapshot(region, snpShotId);
-                        if (ifLocalException)
+                        isSuccess = objHcAwsEC2.DeleteSnapshot(region, snpShotId);
+                        if (isSuccess)
                         {
                             errorCode = "71100261";
                         }
@@ -1147,13 +1146,13 @@ namespace HookVirtualizationAmazon.Amazon
             catch (Exception e)
             {
                 errorCode = "71100420";
-                ifLocalException = false;
+                isSuccess = false;
                 ifLocalExceptionMessage = e.Message;
             }
 
             var obReturn = new
             {
-                IsSuccess = ifLocalException,
+                IsSuccess = isSuccess,
                 ExceptionMessage = ifLocalExceptionMessage,
                 ErrorCode = errorCode
             };
@@ -1172,7 +1171,7 @@ namespace HookVirtualizationAmazon.Amazon
         public string CreateKeyPair(string jsonInput, string keyPairObject)
         {
             var errorCode = "";
-            var ifLocalException = false;
+            var isSuccess = false;
             var ifLocalExceptionMessage = "";
             var pemKey = "";
             try
@@ -1182,9 +1181,9 @@ namespace HookVirtualizationAmazon.Amazon
 
                     //translating provided config string to object
                     string securityGroupId, accessKeyId, secretAccessKey, regionName, regionEndpoint, subnetId;
-                    ifLocalException = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
+                    isSuccess = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
 
-                    if (ifLocalException)
+                    if (isSuccess)
                     {
                         //translating provided keyPairObject string to object
                         dynamic keyPairObj = Newtonsoft.Json.Linq.JObject.Parse(keyPairObject);
@@ -1205,13 +1204,13 @@ namespace HookVirtualizationAmazon.Amazon
                             }
                             else
                             {
-                                ifLocalException = false;
+                                isSuccess = false;
                                 errorCode = "91000080";
                             }
                         }
                         else
                         {
-                            ifLocalException = false;
+                            isSuccess = false;
                             errorCode = "91000070";
                         }
                     }
@@ -1227,12 +1226,12 @@ namespace HookVirtualizationAmazon.Amazon
             }
             catch (Exception e)
             {
-                ifLocalException = false;
+                isSuccess = false;
                 ifLocalExceptionMessage = e.Message;
             }
             var obReturn = new
             {
-                IsSuccess = ifLocalException,
+                IsSuccess = isSuccess,
                 ErrorCode = errorCode,
                 ExceptionMessage = ifLocalExceptionMessage,
                 PemKey = pemKey
@@ -1251,7 +1250,7 @@ namespace HookVirtualizationAmazon.Amazon
         public string GetImageInfo(string jsonInput, string imageObject)
         {
             var errorCode = "";
-            var ifLocalException = false;
+            var isSuccess = false;
             var ifLocalExceptionMessage = "";
             string osType = string.Empty, imagePath = string.Empty, hardDiskSize = string.Empty;
             try
@@ -1260,8 +1259,8 @@ namespace HookVirtualizationAmazon.Amazon
                 {
                     //translating provided config string to object
                     string securityGroupId, accessKeyId, secretAccessKey, regionName, regionEndpoint, subnetId;
-                    ifLocalException = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
-                    if (ifLocalException)
+                    isSuccess = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
+                    if (isSuccess)
                     {
                         //translating provided imageObject string to object
                         dynamic imageObj = Newtonsoft.Json.Linq.JObject.Parse(imageObject);
@@ -1276,7 +1275,7 @@ namespace HookVirtualizationAmazon.Amazon
                         if (image == null)
                         {
                             errorCode = "71100002";
-                            ifLocalException = false;
+                            isSuccess = false;
                         }
                         else
                         {
@@ -1311,13 +1310,13 @@ namespace HookVirtualizationAmazon.Amazon
             }
             catch (Exception e)
             {
-                ifLocalException = false;
+                isSuccess = false;
                 ifLocalExceptionMessage = e.Message;
             }
 
             var obReturn = new
             {
-                IsSuccess = ifLocalException,
+                IsSuccess = isSuccess,
                 ErrorCode = errorCode,
                 ExceptionMessage = ifLocalExceptionMessage,
                 OsType = osType,
@@ -1338,7 +1337,7 @@ namespace HookVirtualizationAmazon.Amazon
         public string StartVirtualMachine(string jsonInput, string machineObject)
         {
             var errorCode = "";
-            var ifLocalException = false;
+            var isSuccess = false;
             var ifLocalExceptionMessage = "";
             try
             {
@@ -1346,8 +1345,8 @@ namespace HookVirtualizationAmazon.Amazon
                 {
                     //translating provided config string to object
                     string securityGroupId, accessKeyId, secretAccessKey, regionName, regionEndpoint, subnetId;
-                    ifLocalException = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
-                    if (ifLocalException)
+                    isSuccess = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
+                    if (isSuccess)
                     {
                         //translating provided machineObject string to object
                         dynamic machineObj = Newtonsoft.Json.Linq.JObject.Parse(machineObject);
@@ -1359,8 +1358,8 @@ namespace HookVirtualizationAmazon.Amazon
                             Endpoint = regionEndpoint
                         };
                         //Start the instance
-                        ifLocalException = objHcAwsEC2.StartInstance(region, vmInstanceId);
-                        if (ifLocalException)
+                        isSuccess = objHcAwsEC2.StartInstance(region, vmInstanceId);
+                        if (isSuccess)
                         {
                             Instance iaasInstance;
                             //wait until the instance is in running status
@@ -1390,13 +1389,13 @@ namespace HookVirtualizationAmazon.Amazon
             }
             catch (Exception e)
             {
-                ifLocalException = false;
+                isSuccess = false;
                 ifLocalExceptionMessage = e.Message;
             }
 
             var obReturn = new
             {
-                IsSuccess = ifLocalException,
+                IsSuccess = isSuccess,
                 ErrorCode = errorCode,
                 ExceptionMessage = ifLocalExceptionMessage
             };
@@ -1411,7 +1410,7 @@ namespace HookVirtualizationAmazon.Amazon
         public string StopVirtualMachine(string jsonInput, string machineObject)
         {
             var errorCode = "";
-            var ifLocalException = false;
+            var isSuccess = false;
             var ifLocalExceptionMessage = "";
             try
             {
@@ -1419,8 +1418,8 @@ namespace HookVirtualizationAmazon.Amazon
                 {
                     //translating provided config string to object
                     string securityGroupId, accessKeyId, secretAccessKey, regionName, regionEndpoint, subnetId;
-                    ifLocalException = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
-                    if (ifLocalException)
+                    isSuccess = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
+                    if (isSuccess)
                     {
 
                         //translating provided machineObject string to object
@@ -1433,7 +1432,7 @@ namespace HookVirtualizationAmazon.Amazon
                             Endpoint = regionEndpoint
                         };
                         //stop the instance
-                        ifLocalException = objHcAwsEC2.StopInstance(region, vmInstanceId);
+                        isSuccess = objHcAwsEC2.StopInstance(region, vmInstanceId);
                     }
                     else
                     {
@@ -1448,13 +1447,13 @@ namespace HookVirtualizationAmazon.Amazon
             }
             catch (Exception e)
             {
-                ifLocalException = false;
+                isSuccess = false;
                 ifLocalExceptionMessage = e.Message;
             }
 
             var obReturn = new
             {
-                IsSuccess = ifLocalException,
+                IsSuccess = isSuccess,
                 ErrorCode = errorCode,
                 ExceptionMessage = ifLocalExceptionMessage
             };
@@ -1469,7 +1468,7 @@ namespace HookVirtualizationAmazon.Amazon
         public string RebootVirtualMachine(string jsonInput, string machineObject)
         {
             var errorCode = "";
-            var ifLocalException = false;
+            var isSuccess = false;
             var ifLocalExceptionMessage = "";
             try
             {
@@ -1477,8 +1476,8 @@ namespace HookVirtualizationAmazon.Amazon
                 {
                     //translating provided config string to object
                     string securityGroupId, accessKeyId, secretAccessKey, regionName, regionEndpoint, subnetId;
-                    ifLocalException = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
-                    if (ifLocalException)
+                    isSuccess = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
+                    if (isSuccess)
                     {
 
                         //translating provided machineObject string to object
@@ -1491,7 +1490,7 @@ namespace HookVirtualizationAmazon.Amazon
                             Endpoint = regionEndpoint
                         };
                         //reboot the instance
-                        ifLocalException = objHcAwsEC2.RebootInstance(region, vmInstanceId);
+                        isSuccess = objHcAwsEC2.RebootInstance(region, vmInstanceId);
                     }
                     else
                     {
@@ -1506,13 +1505,13 @@ namespace HookVirtualizationAmazon.Amazon
             }
             catch (Exception e)
             {
-                ifLocalException = false;
+                isSuccess = false;
                 ifLocalExceptionMessage = e.Message;
             }
 
             var obReturn = new
             {
-                IsSuccess = ifLocalException,
+                IsSuccess = isSuccess,
                 ErrorCode = errorCode,
                 ExceptionMessage = ifLocalExceptionMessage
             };
@@ -1531,7 +1530,7 @@ namespace HookVirtualizationAmazon.Amazon
         public string GetWindwosAdministratorPassword(string jsonInput, string machineObject)
         {
             var errorCode = "";
-            var ifLocalException = false;
+            var isSuccess = false;
             var ifLocalExceptionMessage = "";
             var passWord = "";
             try
@@ -1540,8 +1539,8 @@ namespace HookVirtualizationAmazon.Amazon
                 {
                     //translating provided config string to object
                     string securityGroupId, accessKeyId, secretAccessKey, regionName, regionEndpoint, subnetId;
-                    ifLocalException = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
-                    if (ifLocalException)
+                    isSuccess = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
+                    if (isSuccess)
                     {
 
                         //translating provided machineObject string to object
@@ -1555,7 +1554,7 @@ namespace HookVirtualizationAmazon.Amazon
                         };
                         var objHcAwsEC2 = new HcAwsEC2(secretAccessKey, accessKeyId);
                         passWord = objHcAwsEC2.getAdministratorPassword(region, vmInstanceId, privateKey);
-                        ifLocalException = !string.IsNullOrEmpty(passWord);
+                        isSuccess = !string.IsNullOrEmpty(passWord);
                     }
                     else
                     {
@@ -1570,13 +1569,13 @@ namespace HookVirtualizationAmazon.Amazon
             }
             catch (Exception e)
             {
-                ifLocalException = false;
+                isSuccess = false;
                 ifLocalExceptionMessage = e.Message;
             }
 
             var obReturn = new
             {
-                IsSuccess = ifLocalException,
+                IsSuccess = isSuccess,
                 Password = passWord,
                 ErrorCode = errorCode,
                 ExceptionMessage = ifLocalExceptionMessage
@@ -1595,7 +1594,7 @@ namespace HookVirtualizationAmazon.Amazon
         public string GetVMStatus(string jsonInput, string machineObject)
         {
             var errorCode = "";
-            var ifLocalException = false;
+            var isSuccess = false;
             var ifLocalExceptionMessage = "";
             var vmStatus = "";
             try
@@ -1604,8 +1603,8 @@ namespace HookVirtualizationAmazon.Amazon
                 {
                     //translating provided config string to object
                     string securityGroupId, accessKeyId, secretAccessKey, regionName, regionEndpoint, subnetId;
-                    ifLocalException = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
-                    if (ifLocalException)
+                    isSuccess = GetConfigurationData(jsonInput, out securityGroupId, out accessKeyId, out secretAccessKey, out regionName, out regionEndpoint, out subnetId);
+                    if (isSuccess)
                     {
 
                         //translating provided machineObject string to object
@@ -1636,13 +1635,13 @@ namespace HookVirtualizationAmazon.Amazon
             }
             catch (Exception e)
             {
-                ifLocalException = false;
+                isSuccess = false;
                 ifLocalExceptionMessage = e.Message;
             }
 
             var obReturn = new
             {
-                IsSuccess = ifLocalException,
+                IsSuccess = isSuccess,
                 ErrorCode = errorCode,
                 ExceptionMessage = ifLocalExceptionMessage,
                 State = vmStatus
@@ -1698,18 +1697,16 @@ namespace HookVirtualizationAmazon.Amazon
             {
                 if (!string.IsNullOrEmpty(jsonInput))
                 {
-                    string filename, extensiontype, customfilename, filepath, accessKeyId, secretAccessKey;
+                    string filename, extensiontype, bucketName, filepath, accessKeyId, secretAccessKey;
 
-                    // The first out parameter of GetBucketInfo is the bucket name. Here it lands
-                    // in customfilename, which is passed as the bucket.
-                    GetBucketInfo(jsonInput, out customfilename, out filename, out extensiontype, out filepath, out accessKeyId,
+                    GetBucketInfo(jsonInput, out bucketName, out filename, out extensiontype, out filepath, out accessKeyId,
                                   out secretAccessKey);
                     // The stored file name has no extension, so the extension is appended. For
                     // example, "report" and ".zip" give "report.zip".
                     filename = filename + extensiontype;
                     var hcs3 = new HcAwsS3(secretAccessKey, accessKeyId);
                     // The modification time and size are filled in only when the file exists.
-                    if (hcs3.IsIaaSBucketFileExist(customfilename, filename, ref modificationTime, ref filesize))
+                    if (hcs3.IsIaaSBucketFileExist(bucketName, filename, ref modificationTime, ref filesize))
                     {
                         retValue = true;
                     }
@@ -1734,20 +1731,20 @@ namespace HookVirtualizationAmazon.Amazon
         /// </summary>
         public bool FetchIaaSBucketFile(string jsonInput, out string errorCode)
         {
-            string filename, extensiontype, customfilename, filepath, accessKeyId, secretAccessKey;
+            string filename, extensiontype, bucketName, filepath, accessKeyId, secretAccessKey;
             var retValue = false;
             errorCode = "";
             try
             {
                 // A missing or invalid JSON input leaves every value empty. The fetch then runs
                 // with empty names and fails or throws, and either case returns false.
-                GetBucketInfo(jsonInput, out customfilename, out filename, out extensiontype, out filepath, out accessKeyId,
+                GetBucketInfo(jsonInput, out bucketName, out filename, out extensiontype, out filepath, out accessKeyId,
                                   out secretAccessKey);
                 filename = filename + extensiontype;
 
                 var hcs3 = new HcAwsS3(secretAccessKey, accessKeyId);
 
-                if (hcs3.FetchIaaSBucketFile(customfilename, filename, filepath))
+                if (hcs3.FetchIaaSBucketFile(bucketName, filename, filepath))
                 {
                     retValue = true;
                     errorCode = "";
