@@ -61,15 +61,14 @@ namespace HookVirtualizationAmazon.Azure
         public List<String> getAzureModuleCommands(String moduleName)
         {
             try{
-                Boolean isError;
+                Boolean isSuccess;
                 String error;
                 List<String> commands = new List<string>();
                 String psCommand = "Get-Command -Module '" + escapeQuoted(moduleName) + "' | Sort-Object Name | Select Name";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                // Throughout this class the flag from runPowerShellCommand is read as success:
-                // when it is false, the error text is thrown. A true return from the Boolean
-                // methods below therefore means the script succeeded.
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                // When runPowerShellCommand reports no success, the error text is thrown, so a
+                // true return from the Boolean methods below means the script succeeded.
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -96,14 +95,14 @@ namespace HookVirtualizationAmazon.Azure
                 // The sign-in is stored in the runspace's Azure context, so every later command on
                 // this handler acts as this account.
                 psCommand += "Login-AzureRmAccount -Credential $cred\n";
-                Boolean isError;
+                Boolean isSuccess;
                 String error;
-                Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
-                return isError;
+                return isSuccess;
             }catch(Exception ex){
                 throw ex;
             }
@@ -120,14 +119,14 @@ namespace HookVirtualizationAmazon.Azure
                 // Selecting the subscription in the same script means later commands target it,
                 // not the account's default subscription.
                 psCommand += "Select-AzureRmSubscription -SubscriptionId '" + escapeQuoted(subscriptionId)+"'";
-                Boolean isError;
+                Boolean isSuccess;
                 String error;
-                Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
-                return isError;
+                return isSuccess;
             }
             catch (Exception ex)
             {
@@ -137,14 +136,14 @@ namespace HookVirtualizationAmazon.Azure
 
         public List<String> getAzureSubscriptionIds()
         {
-            Boolean isError;
+            Boolean isSuccess;
             string error;
             List<String> subs = new List<String>();
             try
             {
                 string psCommand = "Get-AzureRmSubscription | Select SubscriptionId";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -164,14 +163,14 @@ namespace HookVirtualizationAmazon.Azure
 
         public List<string> getAzureResourceGroupNames()
         {
-            Boolean isError;
+            Boolean isSuccess;
             string error;
             List<string> resourceGroupName = new List<string>();
             try
             {
                 string psCommand = "Get-AzureRmResourceGroup | select ResourceGroupName";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -201,18 +200,18 @@ namespace HookVirtualizationAmazon.Azure
         {
             try
             {
-                Boolean isError;
+                Boolean isSuccess;
                 string error;
                 // Every VM lives in its own resource group named after it, so "Web01" is looked up
                 // in "Web01_RG". The same rule is used by every method that takes only a VM name.
                 string groupName = vmName + "_RG";
                 string psCommand = "Start-AzureRmVM -ResourceGroupName '"+escapeQuoted(groupName)+"' -Name '"+escapeQuoted(vmName)+"'";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
-                return isError;
+                return isSuccess;
             }
             catch (Exception ex)
             {
@@ -223,19 +222,19 @@ namespace HookVirtualizationAmazon.Azure
         public Boolean stopAzureVM(String vmName){
             try
             {
-                Boolean isError;
+                Boolean isSuccess;
                 string error;
                 string groupName = vmName + "_RG";
                 // -Force skips the confirmation prompt, which would otherwise block a
                 // non-interactive runspace.
                 string psCommand = "Stop-AzureRmVM -ResourceGroupName '" + escapeQuoted(groupName) + "' -Name '"+escapeQuoted(vmName)+"' -Force";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
 
-                return isError;
+                return isSuccess;
             }
             catch (Exception ex)
             {
@@ -246,15 +245,15 @@ namespace HookVirtualizationAmazon.Azure
         public string getVMOsDiskSize(String vmName)
         {
             String result = "";
-            Boolean isError;
+            Boolean isSuccess;
             String error;
             try
             {
                 string groupName = vmName + "_RG";
                 string psCommand = "$vm = Get-AzureRmVM -ResourceGroupName '" + escapeQuoted(groupName) + "' -Name '" + escapeQuoted(vmName) + "'\n";
                 psCommand+="$vm.StorageProfile.OSDisk.DiskSizeGB";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -284,7 +283,7 @@ namespace HookVirtualizationAmazon.Azure
                     throw new Exception("Virtual machine should be stopped before performing this operation");
                 }
 
-                Boolean isError;
+                Boolean isSuccess;
                 String error;
                 string groupName = vmName + "_RG";
                 string psCommand = "$vm = Get-AzureRmVM -ResourceGroupName '" + escapeQuoted(groupName) + "' -Name '" + escapeQuoted(vmName)+"'\n";
@@ -296,12 +295,12 @@ namespace HookVirtualizationAmazon.Azure
                 // change applied is the new disk size.
                 psCommand += "Update-AzureRmVM -ResourceGroupName '" + escapeQuoted(groupName) + "' -VM $vm";
 
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
-                return isError;
+                return isSuccess;
             }
             catch (Exception ex)
             {
@@ -312,17 +311,17 @@ namespace HookVirtualizationAmazon.Azure
         public Boolean restartAzureVM(String vmName){
             try
             {
-                Boolean isError;
+                Boolean isSuccess;
                 string error;
                 string groupName = vmName + "_RG";
                 string psCommand = "Restart-AzureRmVM -ResourceGroupName '" + escapeQuoted(groupName) + "' -Name '" + escapeQuoted(vmName) + "'";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
 
-                return isError;
+                return isSuccess;
             }
             catch (Exception ex)
             {
@@ -332,7 +331,7 @@ namespace HookVirtualizationAmazon.Azure
 
         public String getVMStatus(String vmName)
         {
-            Boolean isError;
+            Boolean isSuccess;
             String error;
             string result = "";
             try
@@ -343,8 +342,8 @@ namespace HookVirtualizationAmazon.Azure
                 // for example "VM running" or "VM deallocated". If there are fewer than two
                 // entries, the result is empty.
                 psCommand += "$status.Statuses[1].DisplayStatus";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -366,12 +365,12 @@ namespace HookVirtualizationAmazon.Azure
         {
             try
             {
-                Boolean isError;
+                Boolean isSuccess;
                 String error;
                 List<String> vmSizes = new List<string>();
                 String psCommand = "Get-AzureRmVMSize -Location '" + escapeQuoted(location) + "' | Select Name";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -390,7 +389,7 @@ namespace HookVirtualizationAmazon.Azure
         public Boolean getVMSizeInformation(String vmSizeName, String location, out String memoryInMB, out String numberOfCores,
             out String maxDataDiskCount, out String oSDiskSizeInMB, out String resourceDiskSizeInMB)
         {
-            Boolean isError;
+            Boolean isSuccess;
             String error;
             String vmSize="";
             memoryInMB = "";
@@ -401,8 +400,8 @@ namespace HookVirtualizationAmazon.Azure
             try
             {
                 String psCommand = "Get-AzureRmVMSize -Location '" + escapeQuoted(location) + "'";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -434,14 +433,14 @@ namespace HookVirtualizationAmazon.Azure
 
         public List<String> getPublisherNames(String location)
         {
-            Boolean isError;
+            Boolean isSuccess;
             String error;
             List<String> pubNames = new List<string>();
             try
             {
                 String psCommand = "Get-AzureRmVMImagePublisher -Location '" + escapeQuoted(location) + "' | Select PublisherName";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -459,14 +458,14 @@ namespace HookVirtualizationAmazon.Azure
 
         public List<String> getPublisherOfferings(String location, String publisherName)
         {
-            Boolean isError;
+            Boolean isSuccess;
             String error;
             List<String> offerings = new List<string>();
             try
             {
                 String psCommand = "Get-AzureRmVMImageOffer -Location '" + escapeQuoted(location) + "' -Publisher '" + escapeQuoted(publisherName) + "' | Select Offer";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -484,15 +483,15 @@ namespace HookVirtualizationAmazon.Azure
 
         public List<String> getPublisherSkus(String location, String publisherName, String offerName)
         {
-            Boolean isError;
+            Boolean isSuccess;
             String error;
             List<String> skus = new List<string>();
             try
             {
                 String psCommand = "Get-AzureRmVMImageSku -Location '" + escapeQuoted(location) + "' -Publisher '" + escapeQuoted(publisherName) +
                     "' -Offer '" + escapeQuoted(offerName) + "' | Select Skus";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -510,15 +509,15 @@ namespace HookVirtualizationAmazon.Azure
 
         public List<String> getPublisherSkusVersions(String location, String publisherName, String offerName, String sku)
         {
-            Boolean isError;
+            Boolean isSuccess;
             String error;
             List<String> versions = new List<string>();
             try
             {
                 String psCommand = "Get-AzureRmVMImage -Location '" + escapeQuoted(location) + "' -Publisher '" + escapeQuoted(publisherName) +
                     "' -Offer '" + escapeQuoted(offerName) + "' -Sku '" + escapeQuoted(sku) + "' | Select Version";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -537,7 +536,7 @@ namespace HookVirtualizationAmazon.Azure
 
         public List<String> getAzureLocations()
         {
-            Boolean isError;
+            Boolean isSuccess;
             String error;
             List<String> locations = new List<string>();
             try
@@ -545,8 +544,8 @@ namespace HookVirtualizationAmazon.Azure
                 // Get-AzureLocation is a cmdlet from the older service-management module, not
                 // AzureRM. It only works if that module loads on demand in this session.
                 String psCommand = "Get-AzureLocation | sort Name | Select Name";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -565,14 +564,14 @@ namespace HookVirtualizationAmazon.Azure
 
         public List<String> getAzureVnets(String groupName)
         {
-            Boolean isError;
+            Boolean isSuccess;
             String error;
             List<String> vnNames = new List<string>();
             try
             {
                 String psCommand = "Get-AzureRmVirtualNetwork -ResourceGroupName '" + escapeQuoted(groupName) + "' | Sort-Object Name | Select Name";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -591,7 +590,7 @@ namespace HookVirtualizationAmazon.Azure
 
         public List<String> getAzureVnetSubnet(String vnetName, String groupName)
         {
-            Boolean isError;
+            Boolean isSuccess;
             String error;
             List<String> subnetNames = new List<string>();
             try
@@ -601,8 +600,8 @@ namespace HookVirtualizationAmazon.Azure
                 // ToString.
                 psCommand += "Foreach($subnet in $vnets.Subnets){\n";
                 psCommand += "$subnet.Name}";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -619,7 +618,7 @@ namespace HookVirtualizationAmazon.Azure
 
         public string getVMIPAddress(string vmName, string location)
         {
-            Boolean isError;
+            Boolean isSuccess;
             String error;
             String ipAddress = "";
             try
@@ -629,8 +628,8 @@ namespace HookVirtualizationAmazon.Azure
                 // "Web01-public-nic-ip1".
                 string psCommand = "$ipName='" + escapeQuoted(vmName) + "-public-nic-ip1'\n";
                 psCommand = psCommand + "Get-AzureRmPublicIpAddress -Name $ipname -ResourceGroup '" + escapeQuoted(groupName) + "'";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -651,14 +650,14 @@ namespace HookVirtualizationAmazon.Azure
         public Boolean removeIPAddress(string vmName, String groupName)
         {
             try{
-                Boolean isError;
+                Boolean isSuccess;
                 String error;
                 String psCommand = "$ipName='" + escapeQuoted(vmName) + "-public-nic-ip1'\n";
                 // The resource group is given explicitly here and is not derived from the VM name,
                 // so this can target any group.
                 psCommand = psCommand + "Remove-AzureRmPublicIpAddress -Name $ipname -ResourceGroup '" + escapeQuoted(groupName) + "' -Force";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -675,14 +674,14 @@ namespace HookVirtualizationAmazon.Azure
         {
             try
             {
-                Boolean isError;
+                Boolean isSuccess;
                 String error;
                 string groupName = vmName + "_RG";
                 // Deleting the group removes the VM together with its NIC, public IP, storage
                 // account and disk. -Force skips the confirmation prompt.
                 String psCommand = "Remove-AzureRmResourceGroup -Name '" + escapeQuoted(groupName) + "' -Force";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -700,7 +699,7 @@ namespace HookVirtualizationAmazon.Azure
         #region Tagging
         public bool addTag(string vmName, String tagName, String tagValue)
         {
-            Boolean isError;
+            Boolean isSuccess;
             String error;
             try
             {
@@ -713,8 +712,8 @@ namespace HookVirtualizationAmazon.Azure
                 // starts as null and becomes just the new pair.
                 psCommand += "$tags += @{'" + escapeQuoted(tagName) + "'='" + escapeQuoted(tagValue) + "'}\n";
                 psCommand += "Set-AzureRmResourceGroup -Name '" + escapeQuoted(groupName) + "' -Tag $tags";
-                Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -747,7 +746,7 @@ namespace HookVirtualizationAmazon.Azure
 
         public bool addTagToVM(string vmName, String owner)
         {
-            Boolean isError;
+            Boolean isSuccess;
             String error;
             try
             {
@@ -760,8 +759,8 @@ namespace HookVirtualizationAmazon.Azure
                 // Set-AzureRmResource -Tag replaces all tags on the resource, which is why the
                 // existing tags are merged in above. -Force suppresses the prompt.
                 psCommand += "' -Name '" + escapeQuoted(vmName) + "' -ResourceType \"Microsoft.Compute/VirtualMachines\" -Tag $tags -Force\n";
-                Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -775,7 +774,7 @@ namespace HookVirtualizationAmazon.Azure
 
         public bool addTagToPublicIP(string vmName, String owner)
         {
-            Boolean isError;
+            Boolean isSuccess;
             String error;
             try
             {
@@ -786,8 +785,8 @@ namespace HookVirtualizationAmazon.Azure
                 psCommand += "$tags += @{Name='" + escapeQuoted(vmName) + "';Owner='" + escapeQuoted(owner) + "'}\n";
                 psCommand += "Set-AzureRmResource -ResourceGroupName '" + escapeQuoted(groupName);
                 psCommand += "' -Name '" + escapeQuoted(publicIP) + "' -ResourceType \"Microsoft.Network/publicIPAddresses\" -Tag $tags -Force\n";
-                Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -800,7 +799,7 @@ namespace HookVirtualizationAmazon.Azure
         }
         public bool addTagToStorage(string vmName, String storageAccountName, String owner)
         {
-            Boolean isError;
+            Boolean isSuccess;
             String error;
             try
             {
@@ -811,8 +810,8 @@ namespace HookVirtualizationAmazon.Azure
                 psCommand += "$tags += @{Name='" + escapeQuoted(vmName) + "';Owner='" + escapeQuoted(owner) + "'}\n";
                 psCommand += "Set-AzureRmResource -ResourceGroupName '" + escapeQuoted(groupName);
                 psCommand += "' -Name '" + escapeQuoted(storageAccountName) + "' -ResourceType \"Microsoft.Storage/storageAccounts\" -Tag $tags -Force\n";
-                Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -829,7 +828,7 @@ namespace HookVirtualizationAmazon.Azure
 
         public Boolean createStorageAccount(string vmName, String location){
             try{
-                Boolean isError;
+                Boolean isSuccess;
                 String error;
                 string groupName = vmName + "_RG";
                 // Storage account names must be lower case, hence ToLower. "Web01" gives
@@ -838,12 +837,12 @@ namespace HookVirtualizationAmazon.Azure
                 string storageAccName= "hc" + vmName.ToLower() + "sahc";
                 string psCommand = "New-AzureRmStorageAccount -ResourceGroupName '" + escapeQuoted(groupName) + "' -Name '"+escapeQuoted(storageAccName)+"' " +
                     "-Type \"Standard_LRS\" -Location '" + escapeQuoted(location) + "' ";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
-                return isError;
+                return isSuccess;
             }
             catch (Exception ex)
             {
@@ -853,14 +852,14 @@ namespace HookVirtualizationAmazon.Azure
 
         public Boolean isResourceGroupAvailable(String vmName)
         {
-            Boolean isError;
+            Boolean isSuccess;
             String error;
             string groupName = vmName + "_RG";
             try
             {
                 string psCommand = "Get-AzureRmResourceGroup | select ResourceGroupName";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -884,12 +883,12 @@ namespace HookVirtualizationAmazon.Azure
 
         public Boolean createResourceGroup(string vmName, String location){
             try{
-                Boolean isError;
+                Boolean isSuccess;
                 String error;
                 string groupName = vmName + "_RG";
                 string psCommand = "New-AzureRmResourceGroup -Name '" + escapeQuoted(groupName) + "' -Location '" + escapeQuoted(location) + "' ";
-                Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -900,7 +899,7 @@ namespace HookVirtualizationAmazon.Azure
         }
 
         public Boolean isStorageAccountAvailable(String vmName){
-            Boolean isError;
+            Boolean isSuccess;
             String error;
             Boolean isAvailable=false;
             try{
@@ -908,8 +907,8 @@ namespace HookVirtualizationAmazon.Azure
                 // Storage account names are global across Azure, so the availability check is done
                 // by the service and not within the subscription.
                 string psCommand = "Get-AzureRmStorageAccountNameAvailability -Name '" + escapeQuoted(storageAccName) + "'";
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -935,7 +934,7 @@ namespace HookVirtualizationAmazon.Azure
             try
             {
                 groupExisted = !isResourceGroupAvailable(vmName);
-                Boolean isError;
+                Boolean isSuccess;
                 String error;
 
                 // Everything is built as one script, so variables such as $vnet, $pip and $nic
@@ -996,9 +995,9 @@ namespace HookVirtualizationAmazon.Azure
                 psCommand += "$vm=Set-AzureRmVMOSDisk -VM $vm -Name $diskName -VhdUri $osDiskUri -CreateOption fromImage\n";
                 psCommand += "New-AzureRmVM -ResourceGroupName $rgName -Location $locName -VM $vm";
 
-                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
+                Collection<PSObject> commandOutput = Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
 
-                if (!isError)
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
@@ -1030,7 +1029,7 @@ namespace HookVirtualizationAmazon.Azure
         {
             try
             {
-                Boolean isError;
+                Boolean isSuccess;
                 String error;
                 string groupName = vmName + "_RG";
                 string psCommand = "$vmSize='" + escapeQuoted(vmNewSize) + "'\n";
@@ -1039,12 +1038,12 @@ namespace HookVirtualizationAmazon.Azure
                 // sizes cannot be applied while the VM is running, and that error is thrown.
                 psCommand += "$vm.HardwareProfile.vmSize = $vmSize\n";
                 psCommand += "Update-AzureRmVM -ResourceGroupName '" + escapeQuoted(groupName) + "' -VM $vm";
-                Utils.runPowerShellCommand(_runspace, psCommand, out isError, out error);
-                if (!isError)
+                Utils.runPowerShellCommand(_runspace, psCommand, out isSuccess, out error);
+                if (!isSuccess)
                 {
                     throw new Exception(error);
                 }
-                return isError;
+                return isSuccess;
             }
             catch (Exception ex)
             {
