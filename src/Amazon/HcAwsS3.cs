@@ -43,10 +43,7 @@ namespace HookVirtualizationAmazon.Amazon
         /// </summary>
         public AmazonS3Client GetAmazonS3Client()
         {
-            AmazonS3Client amazonS3Client = null;
-            amazonS3Client = new AmazonS3Client(GetAmazonCredentials());
-
-            return amazonS3Client;
+            return new AmazonS3Client(GetAmazonCredentials());
         }
 
         /// <summary>
@@ -108,7 +105,7 @@ namespace HookVirtualizationAmazon.Amazon
             {
                 if (getObjectResponse != null)
                 {
-                    ((IDisposable) getObjectResponse).Dispose();
+                    getObjectResponse.Dispose();
                 }
             }
             return success;
