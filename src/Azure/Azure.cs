@@ -1840,9 +1840,7 @@ namespace HookVirtualizationAmazon.Azure
             listAzureRegion.Add("Korea Central");
             listAzureRegion.Add("Korea South");
 
-            string strRegions = String.Join(",", listAzureRegion.ToArray());
-
-            return strRegions;
+            return String.Join(",", listAzureRegion.ToArray());
         }
 
         public bool IsIaaSBucketFileExist(string jsonInput, out string modificationTime, out string filesize)

@@ -867,8 +867,8 @@ namespace HookVirtualizationAmazon.Azure
                 {
                     // The comparison ignores case, so an existing "web01_rg" counts as taken for
                     // "Web01". The method returns true only when no group matches.
-                    if (("" + outputItem.Members["ResourceGroupName"].Value).ToString().ToUpper().
-                        Equals(("" + groupName).ToString().ToUpper()))
+                    if (("" + outputItem.Members["ResourceGroupName"].Value).ToUpper().
+                        Equals(groupName.ToUpper()))
                     {
                         return false;
                     }
