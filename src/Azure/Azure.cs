@@ -1176,10 +1176,6 @@ namespace HookVirtualizationAmazon.Azure
                                                 vmIpAddress = handler.getVMIPAddress(objVMDto.MachineName, azurelocation);
 
                                             } while (String.IsNullOrEmpty(vmIpAddress));
-
-                                            // Once createVM succeeds and the disk expansion, if
-                                            // any, succeeds, returnValue is true.
-                                            returnValue = true;
                                         }
                                     }
                                     else
