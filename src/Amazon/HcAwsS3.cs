@@ -1,6 +1,5 @@
 #region NameSpaces
 
-using System;
 using System.IO;
 using Amazon;
 using Amazon.Runtime;
